@@ -160,8 +160,7 @@ public class HtmlConverter(MainDocumentPart mainPart, IWebRequest? webRequester 
 
 	private async Task AddPictureAsync(IElement img, CancellationToken ct)
 	{
-		string? src = img.GetAttribute("src");
-		if (webRequester is null || src is null || !Uri.TryCreate(src, UriKind.RelativeOrAbsolute, out Uri? uri)
+		if (webRequester is null || !Uri.TryCreate(img.GetAttribute("src"), UriKind.RelativeOrAbsolute, out Uri? uri)
 			|| (uri.IsAbsoluteUri && !webRequester.SupportsProtocol(uri.Scheme)))
 		{
 			return;
