@@ -42,7 +42,7 @@ public class WebRequester : IWebRequest
 				return await FetchLocalFileAsync(requestUri, cancellationToken);
 			}
 
-			HttpResponseMessage response = await _httpClient.GetAsync(
+			using HttpResponseMessage response = await _httpClient.GetAsync(
 				requestUri,
 				cancellationToken);
 
@@ -80,6 +80,11 @@ public class WebRequester : IWebRequest
 		}
 		catch (UnauthorizedAccessException)
 		{
+			return null;
+		}
+		catch (InvalidOperationException)
+		{
+			// A relative URI with no base address cannot be fetched.
 			return null;
 		}
 	}

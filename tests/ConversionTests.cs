@@ -91,6 +91,9 @@ public class ConversionTests
 		Assert.Equal(["image/png", "image/png"], imageTypes);
 		Assert.Equal(2, body.Descendants<Drawing>().Count());
 		Assert.Equal("text", body.InnerText);
+
+		(body, _) = await ConvertAsync("<p><img src=\"p.png\">text</p>", ConvertOptions.None, new WebRequester());
+		Assert.Equal("text", body.InnerText);
 	}
 
 	private static async Task<(Body Body, string[] ImageTypes)> ConvertAsync(
