@@ -13,9 +13,7 @@ public static class RtfToHtmlConverter
 
     public static string ConvertRtfToHtml(string rtfText)
     {
-        string html = Rtf.ToHtml(rtfText);
-
-        return html;
+        return Rtf.ToHtml(rtfText);
     }
 
 }
